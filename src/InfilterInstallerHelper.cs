@@ -70,6 +70,7 @@ namespace IFilterInstallerHelper
 
 
             logMessage("Starting IISRESET");
+            restartIIS();
             logMessage("Finished IISRESET");
         }
 
@@ -614,7 +615,8 @@ namespace IFilterInstallerHelper
 
         /// <summary>
         /// Reads the changedPath flag that Install stored. It removes only this folder from the
-        /// current PATH, so entries added by others since install are kept.
+        /// current PATH, so entries added by others since install are kept. Then it removes mmap and
+        /// xmmap by the same edition path that added them.
         /// </summary>
         public override void Uninstall(IDictionary savedState)
         {
@@ -623,6 +625,7 @@ namespace IFilterInstallerHelper
                 {
                     SetPath(RemovePath(GetPath(), MyPath()));
                 }
+                removeExtensions();
         }
 
         /// <summary>
