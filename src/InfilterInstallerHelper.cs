@@ -578,20 +578,18 @@ namespace IFilterInstallerHelper
                 SPFarm farm = SPFarm.Local;
                 SPWebService service = farm.Services.GetValue<SPWebService>("");
                 string webAppUrl = string.Empty;
-                // Unlike adding, this uses only the first web application that has a site
-                // collection.
+                // Like adding, this uses every web application that has a site collection.
                 foreach (SPWebApplication site in service.WebApplications)
                 {
                     if (site.Sites.Count > 0)
                     {
                         webAppUrl = site.Sites[0].Url;
-                        break;
+                        // first, the mmap
+                        removeExtension(webAppUrl, "mmap");
+                        //then, the xmmap extension
+                        removeExtension(webAppUrl, "xmmap");
                     }
                 }
-                // first, the mmap
-                removeExtension(webAppUrl, "mmap");
-                //then, the xmmap extension
-                removeExtension(webAppUrl, "xmmap");
                 #endregion
             }
             else
