@@ -204,7 +204,7 @@ namespace IFilterInstallerHelper
         {
             try
             {
-                string sharepoint_product = string.Empty;
+                string productID = string.Empty;
 
                 using (RegistryKey regKey = GetRegKey("SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\14.0\\WSS\\InstalledProducts\\", false))
                 {
@@ -212,25 +212,25 @@ namespace IFilterInstallerHelper
                     bool isServer = false;
                     // Each value's data, not its name, holds the product ID that is looked up in
                     // SharePointProducts.
-                    foreach (string productID in regKey.GetValueNames())
+                    foreach (string valueName in regKey.GetValueNames())
                     {
                         //Find the sharepoint version
 
-                        sharepoint_product = regKey.GetValue(productID) as string;
+                        productID = regKey.GetValue(valueName) as string;
 
                         // The Hashtable indexer returns object, so == compares references here. It
                         // matches because the stored names and these literals are the same
                         // interned strings. An ID not in the table returns null and matches
                         // nothing.
-                        if (SharePointProducts[sharepoint_product] == "SharePoint Foundation 2010")
+                        if (SharePointProducts[productID] == "SharePoint Foundation 2010")
                         {
                             isFoundation = true;
                         }
 
-                        if (SharePointProducts[sharepoint_product] == "SharePoint Server 2010 Standard Trial" ||
-                            SharePointProducts[sharepoint_product] == "SharePoint Server 2010 Standard" ||
-                            SharePointProducts[sharepoint_product] == "SharePoint Server 2010 Enterprise Trial" ||
-                            SharePointProducts[sharepoint_product] == "SharePoint Server 2010 Enterprise")
+                        if (SharePointProducts[productID] == "SharePoint Server 2010 Standard Trial" ||
+                            SharePointProducts[productID] == "SharePoint Server 2010 Standard" ||
+                            SharePointProducts[productID] == "SharePoint Server 2010 Enterprise Trial" ||
+                            SharePointProducts[productID] == "SharePoint Server 2010 Enterprise")
                         {
                             isServer = true;
                         }
@@ -436,7 +436,7 @@ namespace IFilterInstallerHelper
         /// </summary>
         private void removeBaseSharePointExtension(string rootkeyname, string extension)
         {
-            string v1 = String.Empty;
+            string valueName = String.Empty;
             string subkeypathstr = String.Empty;
 
             //for all Application GUIDs
@@ -457,7 +457,7 @@ namespace IFilterInstallerHelper
                                     // "HKEY_LOCAL_MACHINE\", which GetRegKey strips when reopening
                                     // the key.
                                     subkeypathstr = extensionsKeys.ToString();
-                                    v1 = extName;
+                                    valueName = extName;
                                 }
                             }
                         }
@@ -471,7 +471,7 @@ namespace IFilterInstallerHelper
             {
                 if (extensionsKeys != null)
                 {
-                    extensionsKeys.DeleteValue(v1);
+                    extensionsKeys.DeleteValue(valueName);
                 }
                 else
                 {
