@@ -507,13 +507,13 @@ namespace IFilterInstallerHelper
                 // The web service registered under an empty name on the local farm supplies the
                 // list of web applications.
                 SPWebService service = farm.Services.GetValue<SPWebService>("");
-                foreach (SPWebApplication site in service.WebApplications)
+                foreach (SPWebApplication webApp in service.WebApplications)
                 {
                     // Web applications without site collections are skipped. Each of the others
                     // uses its first site collection only to obtain a search context.
-                    if (site.Sites.Count > 0)
+                    if (webApp.Sites.Count > 0)
                     {
-                        using (SPSite spSite = new SPSite(site.Sites[0].Url))
+                        using (SPSite spSite = new SPSite(webApp.Sites[0].Url))
                         {
                             Content spcontent = new Content(SearchContext.GetContext(spSite));
                             addExt(spcontent.ExtensionList, "mmap");
@@ -577,17 +577,16 @@ namespace IFilterInstallerHelper
                 #region SharePoint 2010 Server
                 SPFarm farm = SPFarm.Local;
                 SPWebService service = farm.Services.GetValue<SPWebService>("");
-                string webAppUrl = string.Empty;
                 // Like adding, this uses every web application that has a site collection.
-                foreach (SPWebApplication site in service.WebApplications)
+                foreach (SPWebApplication webApp in service.WebApplications)
                 {
-                    if (site.Sites.Count > 0)
+                    if (webApp.Sites.Count > 0)
                     {
-                        webAppUrl = site.Sites[0].Url;
+                        string sitecollectionURL = webApp.Sites[0].Url;
                         // first, the mmap
-                        removeExtension(webAppUrl, "mmap");
+                        removeExtension(sitecollectionURL, "mmap");
                         //then, the xmmap extension
-                        removeExtension(webAppUrl, "xmmap");
+                        removeExtension(sitecollectionURL, "xmmap");
                     }
                 }
                 #endregion
