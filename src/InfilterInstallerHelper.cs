@@ -110,10 +110,7 @@ namespace IFilterInstallerHelper
 
         private static string MyPath()
         {
-            string me = Assembly.GetExecutingAssembly().Location;
-            string my_directory_path = Path.GetDirectoryName(me);
-
-            return my_directory_path;
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
 
@@ -729,8 +726,7 @@ namespace IFilterInstallerHelper
                 { 
                     // "G" formats the local time as general date with long time, in the current
                     // culture.
-                    string logLine = System.String.Format("{0:G}: {1}.", System.DateTime.Now, msg); 
-                    w.WriteLine(logLine); 
+                    w.WriteLine("{0:G}: {1}.", System.DateTime.Now, msg); 
                 } 
             }
         }
